@@ -72,7 +72,7 @@ namespace ProjectInspector
 		{
 			InitializeComponent();
 
-			String exePath = System.Reflection.Assembly.GetExecutingAssembly().CodeBase.Substring(8);
+			String exePath = new Uri(System.Reflection.Assembly.GetExecutingAssembly().CodeBase).LocalPath;
 			parmFile = Path.GetDirectoryName(exePath) + Path.DirectorySeparatorChar
 			           + Path.GetFileNameWithoutExtension(exePath) + ".config";
 
@@ -447,7 +447,6 @@ namespace ProjectInspector
 
 		public void HandlePIChanges(object sender, System.EventArgs e)
 		{
-			MessageBox.Show("HandlePIChanges");
 			if(this.autoUpdate && appActive)
 			{
 				this.CheckProject(false);
@@ -530,7 +529,7 @@ namespace ProjectInspector
 							{
 								if(this.DeselectOtherEvents)
 									aevnt.Selected = false;
-								if(this.SelectEvent && atrack.Index == tnum && aevnt.Start.ToString() == myVegas.Transport.CursorPosition.ToString())
+								if(this.SelectEvent && atrack.Index == tnum && aevnt.Start.ToString() == grdRes[2,gRow].Value.ToString())
 								{
 									aevnt.Selected = true;
 								}
@@ -738,6 +737,25 @@ namespace ProjectInspector
 					}
 				}
 			}
+		}
+
+		void SetOpacity(float newLevel, int trackindex,Timecode evntStart)
+		{
+			foreach(TrackEvent aevnt in myVegas.Project.Tracks[trackindex].Events)
+			{
+				if(aevnt.Start.ToString()==evntStart.ToString())
+				{
+					using (new UndoBlock("Correct Event Level"))
+					{
+						aevnt.FadeIn.Gain=newLevel;
+					}
+				}
+			}
+		}
+
+		void SetVolume(float newLevel, int trackindex,Timecode evntStart)
+		{
+			this.SetOpacity(newLevel,trackindex,evntStart);
 		}
 
 		protected override void Dispose( bool disposing )
