@@ -294,7 +294,7 @@ namespace ProjectInspector
 
 							string fName = System.IO.Path.GetFileNameWithoutExtension(aevnt.ActiveTake.Media.FilePath);
 
-							if(fName.Length-fName.ToUpper().IndexOf("S01") == 3)
+							if(fName.ToUpper().EndsWith("S01"))
 								AddGridRow("Proxy Video Event",atrack,aevnt,2012);
 
 						}
@@ -429,7 +429,7 @@ namespace ProjectInspector
 			}
 			if(showdebug)
 				MessageBox.Show("4");
-			if(gridRowUpdate> -1)
+			if(gridRowUpdate> -1 && gridRowUpdate < this.grdRes.RowCount)
 			{
 			    this.grdRes[0, 0].Selected = false;
 			    this.grdRes[0, gridRowUpdate].Selected = true;
@@ -440,7 +440,7 @@ namespace ProjectInspector
 			}
 			if(showdebug)
 				MessageBox.Show("5");
-			this.grdRes.FirstDisplayedScrollingRowIndex = currTopRow;
+			this.grdRes.FirstDisplayedScrollingRowIndex = Math.Min(currTopRow, this.grdRes.RowCount-1);
 			if(showdebug)
 				MessageBox.Show("6");
 		}
@@ -707,13 +707,14 @@ namespace ProjectInspector
 						Timecode posFrameBnd = new Timecode();
 						posFrameBnd.Nanos = aevnt.Start.Nanos;
 						posFrameBnd.FrameCount = posFrameBnd.FrameCount;
-						Timecode tmpDelta = aevnt.ActiveTake.Offset;
+						Timecode tmpDelta = aevnt.Takes.Count>0 ? aevnt.ActiveTake.Offset : new Timecode();
 
 						Timecode tmpFdIn=aevnt.FadeIn.Length;
 						
 						aevnt.Start = posFrameBnd;
 						aevnt.Length=new Timecode(aevnt.Length.ToString())+new Timecode("00:00:00:01");
-						aevnt.ActiveTake.Offset=new Timecode(tmpDelta.ToString());
+						if(aevnt.Takes.Count>0)
+							aevnt.ActiveTake.Offset=new Timecode(tmpDelta.ToString());
 						aevnt.FadeIn.Length = new Timecode(0.0);
 
 						if(aevnt.FadeIn.Length > new Timecode(Timecode.FromMilliseconds(0.0).ToMilliseconds()))

@@ -17,7 +17,7 @@ namespace ProjectInspector.Tests
 		static readonly string[] videoProject = {
 			"video Level level=0.95",
 			"video Low level=0.05",
-			"event start=00:00:00:00 length=00:00:02:00 media=media.mp4",
+			"event start=00:00:00:00 length=00:00:02:00 media=v1.mp4",
 			"video Events",
 			"event start=00:00:00:00 length=00:00:02:00 fadein=00:00:00:05 fadeout=00:00:00:05 gain=0.95 rate=1.02 media=media.mp4",
 			"event start=00:00:02:10 length=00:00:01:00 gain=0.05 media=missing.mp4",
@@ -45,7 +45,7 @@ namespace ProjectInspector.Tests
 		{
 			File.Delete(configFile);
 			Directory.CreateDirectory(folder);
-			foreach(string media in new string[] { "media.mp4", "clipS01.mp4", "media.wav" })
+			foreach(string media in new string[] { "media.mp4", "v1.mp4", "clipS01.mp4", "media.wav" })
 				File.WriteAllText(Path.Combine(folder, media), "");
 		}
 
@@ -299,6 +299,14 @@ namespace ProjectInspector.Tests
 		}
 
 		[Fact]
+		public void DoubleClickMovesAnEmptyEventOntoAFrame()
+		{
+			Open("video Video", "event start=20 length=00:00:01:00");
+			Click("OnCellDoubleClick", 0, Codes().IndexOf(2001));
+			Assert.Equal(new int[] { 2011 }, Codes());
+		}
+
+		[Fact]
 		public void EditsRecheckTheListOnlyWhileActiveAndWithAutoUpdate()
 		{
 			Open("video Video level=0.95", "event start=0 length=00:00:02:00 fadeout=00:00:00:05 media=media.mp4");
@@ -319,6 +327,13 @@ namespace ProjectInspector.Tests
 			typeof(Form).GetMethod("OnActivated", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(window, new object[] { EventArgs.Empty });
 			Edit(delegate { });
 			Assert.Equal(new int[] { 2003 }, Codes());
+
+			// After a jump to the last row, edits leave fewer rows than the row kept for selecting.
+			Edit(delegate { video.CompositeLevel = 0.95f; });
+			Click("OnCellDoubleClick", 2, 1);
+			Edit(delegate { video.CompositeLevel = 1; video.Events[0].FadeOut.Length = new Timecode(); });
+			Press("btnUpdate");
+			Assert.Empty(Codes());
 		}
 
 		[Fact]
