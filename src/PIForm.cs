@@ -325,7 +325,7 @@ namespace ProjectInspector
 					if(showdebug)
 						MessageBox.Show("3");
 					AudioTrack aTrack = (AudioTrack)atrack;
-					double tVol = 20.0 * Math.Log10((float)aTrack.Volume);
+					double tVol = 20.0 * Math.Log10(aTrack.Volume);
 					if(aTrack.Volume > (100.0-atOpac)/100 && aTrack.Volume < (100.0+atOpac)/100 && aTrack.Volume!=1)
 					{
 						AddGridRow("Level is slightly above or below 0db - set to " + tVol.ToString("F2") + "db",atrack,null,5001);
@@ -362,7 +362,7 @@ namespace ProjectInspector
 						}
 						prevEvent = aevnt;
 
-						double tGain = 20.0 * Math.Log10((float)aevnt.FadeIn.Gain);
+						double tGain = 20.0 * Math.Log10(aevnt.FadeIn.Gain);
 
 						if(aevnt.FadeIn.Length < aShortFade && aevnt.FadeIn.Length > new Timecode(0))
 						{
