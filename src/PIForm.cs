@@ -51,17 +51,17 @@ namespace ProjectInspector
 		public double vPlayBack = 10f;
 		public double aPlayBack = 10f;
 
-		public Timecode vShortEvent = new Timecode(Timecode.FromFrames(15).ToMilliseconds());
-		public Timecode aShortEvent = new Timecode(Timecode.FromFrames(15).ToMilliseconds());
+		public Timecode vShortEvent = Timecode.FromFrames(15);
+		public Timecode aShortEvent = Timecode.FromFrames(15);
 
-		public Timecode vShortFade = new Timecode(Timecode.FromFrames(15).ToMilliseconds());
-		public Timecode aShortFade = new Timecode(Timecode.FromFrames(15).ToMilliseconds());
+		public Timecode vShortFade = Timecode.FromFrames(15);
+		public Timecode aShortFade = Timecode.FromFrames(15);
 
 		public bool aIgnoreQuickFade = true;
-		public Timecode aQuickFade = new Timecode(Timecode.FromMilliseconds(15).ToMilliseconds());
+		public Timecode aQuickFade = Timecode.FromMilliseconds(15);
 
-		public Timecode vShortGap = new Timecode(Timecode.FromFrames(15).ToMilliseconds());
-		public Timecode aShortGap = new Timecode(Timecode.FromFrames(15).ToMilliseconds());
+		public Timecode vShortGap = Timecode.FromFrames(15);
+		public Timecode aShortGap = Timecode.FromFrames(15);
 
 		private string parmFile = "";
 		private System.ComponentModel.IContainer components;
@@ -717,7 +717,7 @@ namespace ProjectInspector
 							aevnt.ActiveTake.Offset=new Timecode(tmpDelta.ToString());
 						aevnt.FadeIn.Length = new Timecode(0.0);
 
-						if(aevnt.FadeIn.Length > new Timecode(Timecode.FromMilliseconds(0.0).ToMilliseconds()))
+						if(aevnt.FadeIn.Length > Timecode.FromMilliseconds(0.0))
 							atrack.Events[aevnt.Index-1].Length-=aevnt.FadeIn.Length;
 
 						aevnt.FadeIn.Length=tmpFdIn;
