@@ -637,19 +637,19 @@ namespace ProjectInspector
 
 		void FixATrackLevel(float pct, int trackindex)
 		{
-			AudioTrack vTrack = (AudioTrack)myVegas.Project.Tracks[trackindex];
+			AudioTrack aTrack = (AudioTrack)myVegas.Project.Tracks[trackindex];
 			using (new UndoBlock("Correct Audio Track Volume"))
 			{
-				vTrack.Volume=pct;
+				aTrack.Volume=pct;
 			}
 		} 
 
 		void FixATrackPanX(float pct, int trackindex)
 		{
-			AudioTrack vTrack = (AudioTrack)myVegas.Project.Tracks[trackindex];
+			AudioTrack aTrack = (AudioTrack)myVegas.Project.Tracks[trackindex];
 			using (new UndoBlock("Correct Audio Track Pan"))
 			{
-				vTrack.PanX=pct;
+				aTrack.PanX=pct;
 			}
 		} 
 
@@ -707,14 +707,14 @@ namespace ProjectInspector
 						Timecode posFrameBnd = new Timecode();
 						posFrameBnd.Nanos = aevnt.Start.Nanos;
 						posFrameBnd.FrameCount = posFrameBnd.FrameCount;
-						Timecode tmpDelta = aevnt.Takes.Count>0 ? aevnt.ActiveTake.Offset : new Timecode();
+						Timecode tmpOffset = aevnt.Takes.Count>0 ? aevnt.ActiveTake.Offset : new Timecode();
 
 						Timecode tmpFdIn=aevnt.FadeIn.Length;
 						
 						aevnt.Start = posFrameBnd;
 						aevnt.Length=new Timecode(aevnt.Length.ToString())+new Timecode("00:00:00:01");
 						if(aevnt.Takes.Count>0)
-							aevnt.ActiveTake.Offset=new Timecode(tmpDelta.ToString());
+							aevnt.ActiveTake.Offset=new Timecode(tmpOffset.ToString());
 						aevnt.FadeIn.Length = new Timecode(0.0);
 
 						if(aevnt.FadeIn.Length > Timecode.FromMilliseconds(0.0))
